@@ -154,7 +154,7 @@ public class SP2CLASS
 		else if (func == 57) // sp2-varray-to-occ
 		{       	
 			int argptr1, argptr2, argptr3, argptr4;
-			IntPtr argptr5;
+			IntPtr argptr5, sav1 = IntPtr.Zero, sav2 = IntPtr.Zero, sav3 = IntPtr.Zero;
         
 			argptr1 = 0;
 			argptr2 = 0;
@@ -175,17 +175,17 @@ public class SP2CLASS
 				int[] saddr;
 				int cnt;
 
-				// off2 is the byte offset of the address list, the sum of the three lengths in the
-				// header; for example lengths 10, 20 and 6 give 36.
-				off2 = ss2[1]+ss2[2]+ss2[3];
+				// off2 is the byte offset of the address list, the 2-byte return code plus the three
+				// lengths in the header; for example lengths 10, 20 and 6 give 38.
+				off2 = ss2[1]+ss2[2]+ss2[3]+2;
 		
 				saddr = new int[3];
 		   
 				// Each COBOL address takes 4 bytes, so at most three addresses are read from the
-				// start of the parameter block.
+				// address list.
 				cnt = (ss2[4]/4);
 				if (cnt > 3) cnt = 3;
-				Marshal.Copy(ptr,saddr,0,cnt);
+				Marshal.Copy(IntPtr.Add(ptr,off2),saddr,0,cnt);
 		
 				argptr1 = saddr[0];
 				if (ss2[4] > 4) argptr2 = saddr[1];
@@ -201,7 +201,9 @@ public class SP2CLASS
 					hparm1 = GCHandle.Alloc(cblock,GCHandleType.Pinned);
 					argptr5 = IntPtr.Add(hparm1.AddrOfPinnedObject(), (int)offset);
 					// The 4-byte COBOL address is replaced in place with a native pointer, which
-					// takes 8 bytes in a 64-bit process, so the later slots step by IntPtr.Size.
+					// takes 8 bytes in a 64-bit process, so the later slots step by IntPtr.Size; the
+					// bytes each one covers are saved first.
+					sav1 = Marshal.ReadIntPtr(ptr,off2);
 					Marshal.WriteIntPtr(ptr,off2,argptr5); 
 				}
 
@@ -215,6 +217,7 @@ public class SP2CLASS
 					offset = myfield2.GetValue(tmph);
 					hparm2 = GCHandle.Alloc(cblock,GCHandleType.Pinned);
 					argptr5 = IntPtr.Add(hparm2.AddrOfPinnedObject(), (int)offset);
+					sav2 = Marshal.ReadIntPtr(ptr,off2+cnt);
 					Marshal.WriteIntPtr(ptr,off2+cnt,argptr5); 
 				}
 				cnt += IntPtr.Size;
@@ -228,6 +231,7 @@ public class SP2CLASS
 					offset = myfield2.GetValue(tmph);
 					hparm3 = GCHandle.Alloc(cblock,GCHandleType.Pinned);
 					argptr5 = IntPtr.Add(hparm3.AddrOfPinnedObject(), (int)offset);
+					sav3 = Marshal.ReadIntPtr(ptr,off2+cnt);
 					Marshal.WriteIntPtr(ptr,off2+cnt,argptr5); 
 				}
 			}
@@ -238,21 +242,21 @@ public class SP2CLASS
 			// Unlock array
 			hparm.Free();
         
-			// The original 4-byte COBOL addresses are written back at 4-byte steps, undoing the
-			// native pointers written before the call.
+			// The bytes saved under each native pointer are written back, so the block is as it
+			// was before the call.
 			if (argptr1 != 0)
 			{
-				Marshal.WriteInt32(ptr,off2,argptr1);
+				Marshal.WriteIntPtr(ptr,off2,sav1);
 				hparm1.Free();
 			}
 			if (argptr2 != 0)
 			{
-				Marshal.WriteInt32(ptr,off2+4,argptr2);
+				Marshal.WriteIntPtr(ptr,off2+IntPtr.Size,sav2);
 				hparm2.Free();
 			}
 			if (argptr3 != 0)
 			{
-				Marshal.WriteInt32(ptr,off2+8,argptr3);
+				Marshal.WriteIntPtr(ptr,off2+2*IntPtr.Size,sav3);
 				hparm3.Free();
 			}
 		}
