@@ -1,5 +1,7 @@
 using System;
 using System.Linq;
+using System.Reflection;
+using System.Text;
 using Fujitsu.COBOL.Runtime.OmeLib;
 using Xunit;
 
@@ -26,6 +28,24 @@ public class FUNCTests
 		return block;
 	}
 
+	// A function 19 block: lengths 18, 2 (numeric), 8 (character: the panel name), then the 6th
+	// length, one of the data lengths that FUNC checks.
+	static byte[] PanelBlock(string name, short data)
+	{
+		byte[] block = new byte[40];
+		short[] head = { 99, 18, 2, 8, 0, 0, data, 0, 0, 0 };
+		Buffer.BlockCopy(head, 0, block, 0, 20);
+		Encoding.ASCII.GetBytes(name.PadRight(8), 0, 8, block, 22);
+		return block;
+	}
+
+	// How many of SP2CLASS's pinned slots hold the block.
+	static int SlotsOf(byte[] block)
+	{
+		object[] savobj = (object[])typeof(SP2CLASS).GetField("savobj", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+		return savobj.Count(o => o != null && ((COBOLData)o).Block == block);
+	}
+
 	[Fact]
 	public void PlainCallWritesOnlyTheReturnCodeAtItsOffset()
 	{
@@ -45,5 +65,31 @@ public class FUNCTests
 	{
 		// Not addresses of any storage: the pointer manager would refuse them.
 		CallChangesOnlyReturnCode(57, VarrayBlock(0, 0x7FFFFFF0, 0x7FFFFFF0, 0x7FFFFFF0), 0);
+	}
+
+	[Fact]
+	public void PanelWithDataKeepsOneSlotAndPanelWithoutDataNone()
+	{
+		byte[] data = PanelBlock("DATA", 10), nodata = PanelBlock("NODATA", 0);
+		int address = (int)hPointerManager.AddressOf(data, 0);
+		SP2CLASS.FUNC(19, address);
+		SP2CLASS.FUNC(19, address);
+		SP2CLASS.FUNC(19, (int)hPointerManager.AddressOf(nodata, 0));
+		Assert.Equal(1, SlotsOf(data));
+		Assert.Equal(0, SlotsOf(nodata));
+		SP2CLASS.FUNC(16, address);
+	}
+
+	[Fact]
+	public void EndingScreensReleasesOnlyTheSlotsOfPanelsNoLongerKnown()
+	{
+		byte[] a = PanelBlock("PANELA", 10), b = PanelBlock("PANELB", 10);
+		SP2CLASS.FUNC(19, (int)hPointerManager.AddressOf(a, 0));
+		SP2CLASS.FUNC(19, (int)hPointerManager.AddressOf(b, 0));
+		SP2CLASS.FUNC(12, (int)hPointerManager.AddressOf(b, 0));
+		Assert.Equal(1, SlotsOf(a));
+		Assert.Equal(0, SlotsOf(b));
+		SP2CLASS.FUNC(16, (int)hPointerManager.AddressOf(a, 0));
+		Assert.Equal(0, SlotsOf(a));
 	}
 }
