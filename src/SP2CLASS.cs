@@ -128,9 +128,14 @@ public class SP2CLASS
 					}
 				}
 				// The loop ran out without a match, so iok holds the first empty slot; with all 50
-				// slots taken iok stays -1 and the index fails.
+				// slots taken iok stays -1, and the new handle is freed before the call fails.
 				if (ss >= 50)
 				{
+					if (iok == -1)
+					{
+						hparm.Free();
+						throw new InvalidOperationException("All 50 slots for pinned blocks are taken.");
+					}
 					// No slot has same pointer, so allocate free one
 					savobj[iok] = tmph;
 					savhparm[iok] = hparm;

@@ -46,6 +46,13 @@ public class FUNCTests
 		return savobj.Count(o => o != null && ((COBOLData)o).Block == block);
 	}
 
+	// The pinned objects that a full collection finds, the least of three, as other threads pin
+	// buffers for a moment.
+	static long Pins()
+	{
+		return Enumerable.Range(0, 3).Min(ij => { GC.Collect(); return GC.GetGCMemoryInfo().PinnedObjectsCount; });
+	}
+
 	[Fact]
 	public void PlainCallWritesOnlyTheReturnCodeAtItsOffset()
 	{
@@ -91,5 +98,17 @@ public class FUNCTests
 		Assert.Equal(0, SlotsOf(b));
 		SP2CLASS.FUNC(16, (int)hPointerManager.AddressOf(a, 0));
 		Assert.Equal(0, SlotsOf(a));
+	}
+
+	[Fact]
+	public void PanelWithAllSlotsTakenFailsAndKeepsNoPin()
+	{
+		byte[][] blocks = Enumerable.Range(0, 51).Select(ij => PanelBlock("P" + ij, 10)).ToArray();
+		for (int ij = 0; ij < 50; ij++) SP2CLASS.FUNC(19, (int)hPointerManager.AddressOf(blocks[ij], 0));
+		long pinned = Pins();
+		Assert.Throws<InvalidOperationException>(() => SP2CLASS.FUNC(19, (int)hPointerManager.AddressOf(blocks[50], 0)));
+		Assert.Equal(pinned, Pins());
+		SP2CLASS.FUNC(16, (int)hPointerManager.AddressOf(blocks[0], 0));
+		Assert.Equal(0, SlotsOf(blocks[0]));
 	}
 }
