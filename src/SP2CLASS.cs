@@ -244,11 +244,8 @@ public class SP2CLASS
 			// Call SP2-VARRAY-TO-OCC 
 			callsp2(ffunc,ptr);
 
-			// Unlock array
-			hparm.Free();
-        
 			// The bytes saved under each native pointer are written back, so the block is as it
-			// was before the call.
+			// was before the call; it stays pinned until then.
 			if (argptr1 != 0)
 			{
 				Marshal.WriteIntPtr(ptr,off2,sav1);
@@ -264,6 +261,9 @@ public class SP2CLASS
 				Marshal.WriteIntPtr(ptr,off2+2*IntPtr.Size,sav3);
 				hparm3.Free();
 			}
+
+			// Unlock array
+			hparm.Free();
 		}
 		else if (func == 11 || func == 12 || func == 16 || func == 71) // FREE,PANEL,PAGE,DIRECTION
 		{	      
