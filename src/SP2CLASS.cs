@@ -40,17 +40,17 @@ public class SP2CLASS
         
 	#endregion
 	
-        private static System.Reflection.MethodInfo    mymethod = null;
-        private static Type    mytype2 = null;
-        private static System.Reflection.FieldInfo    myfield = null;
-        private static System.Reflection.FieldInfo    myfield2 = null;
+	private static MethodInfo pointerToData = null;
+	private static Type dataType = null;
+	private static FieldInfo blockField = null;
+	private static FieldInfo offsetField = null;
         
 	public static void FUNC(short func, int parm)
 	{
 		short[] ffunc = new short[1];
 		ffunc[0] = (short)func;
 
-		if (mymethod == null)
+		if (pointerToData == null)
 		{
 			// Search for the Fujitsu COBOL runtime in the list of loaded assemblies
 			AppDomain myDomain = AppDomain.CurrentDomain;
@@ -68,7 +68,7 @@ public class SP2CLASS
 
 			Type helper = assems[ij].GetType("Fujitsu.COBOL.Runtime.OmeLib.hPointerManager");
 		
-			mymethod = helper.GetMethod("hPointerToCOBOLData");
+			pointerToData = helper.GetMethod("hPointerToCOBOLData");
 
 			// Set up areas to save GCHandles and pointers and offsets for save-warnings
 			savobj   = new object[50];
@@ -79,16 +79,16 @@ public class SP2CLASS
 		object[] tmparm = new object[1];
 		uint uiparm = (uint)parm;
 		tmparm[0] = uiparm;
-		object tmph = mymethod.Invoke(null, tmparm);
+		object cobdata = pointerToData.Invoke(null, tmparm);
 		
-		if (mytype2 == null)
+		if (dataType == null)
 		{
-			mytype2 = tmph.GetType();
-			myfield = mytype2.GetField("Block");
-			myfield2 = mytype2.GetField("Offset");
+			dataType = cobdata.GetType();
+			blockField = dataType.GetField("Block");
+			offsetField = dataType.GetField("Offset");
 		}
-		object cblock = myfield.GetValue(tmph);
-		object offset = myfield2.GetValue(tmph);
+		object cblock = blockField.GetValue(cobdata);
+		object offset = offsetField.GetValue(cobdata);
 		// The COBOL storage block is pinned so its address stays valid while the native library
 		// reads or writes it; every path below must free this handle or keep it in a slot.
 		GCHandle hparm = GCHandle.Alloc(cblock,GCHandleType.Pinned);
@@ -115,7 +115,7 @@ public class SP2CLASS
 				{
 					// The same COBOL pointer already has a pinned slot, so the new handle is
 					// dropped and the saved one is reused, keeping one pin per block.
-					if (savobj[ss] == tmph)
+					if (savobj[ss] == cobdata)
 					{
 						hparm.Free();
 						hparm = savhparm[ss];
@@ -137,7 +137,7 @@ public class SP2CLASS
 						throw new InvalidOperationException("All 50 slots for pinned blocks are taken.");
 					}
 					// No slot has same pointer, so allocate free one
-					savobj[iok] = tmph;
+					savobj[iok] = cobdata;
 					savhparm[iok] = hparm;
 					savoff[iok] = (Int32) offset;
 				}
@@ -200,9 +200,9 @@ public class SP2CLASS
 				{
 					uiparm = (uint)argptr1;
 					tmparm[0] = uiparm;
-					tmph = mymethod.Invoke(null, tmparm);
-					cblock = myfield.GetValue(tmph);
-					offset = myfield2.GetValue(tmph);
+					cobdata = pointerToData.Invoke(null, tmparm);
+					cblock = blockField.GetValue(cobdata);
+					offset = offsetField.GetValue(cobdata);
 					hparm1 = GCHandle.Alloc(cblock,GCHandleType.Pinned);
 					argptr5 = IntPtr.Add(hparm1.AddrOfPinnedObject(), (int)offset);
 					// The 4-byte COBOL address is replaced in place with a native pointer, which
@@ -217,9 +217,9 @@ public class SP2CLASS
 				{
 					uiparm = (uint)argptr2;
 					tmparm[0] = uiparm;
-					tmph = mymethod.Invoke(null, tmparm);
-					cblock = myfield.GetValue(tmph);
-					offset = myfield2.GetValue(tmph);
+					cobdata = pointerToData.Invoke(null, tmparm);
+					cblock = blockField.GetValue(cobdata);
+					offset = offsetField.GetValue(cobdata);
 					hparm2 = GCHandle.Alloc(cblock,GCHandleType.Pinned);
 					argptr5 = IntPtr.Add(hparm2.AddrOfPinnedObject(), (int)offset);
 					sav2 = Marshal.ReadIntPtr(ptr,off2+cnt);
@@ -231,9 +231,9 @@ public class SP2CLASS
 				{
 					uiparm = (uint)argptr3;
 					tmparm[0] = uiparm;
-					tmph = mymethod.Invoke(null, tmparm);
-					cblock = myfield.GetValue(tmph);
-					offset = myfield2.GetValue(tmph);
+					cobdata = pointerToData.Invoke(null, tmparm);
+					cblock = blockField.GetValue(cobdata);
+					offset = offsetField.GetValue(cobdata);
 					hparm3 = GCHandle.Alloc(cblock,GCHandleType.Pinned);
 					argptr5 = IntPtr.Add(hparm3.AddrOfPinnedObject(), (int)offset);
 					sav3 = Marshal.ReadIntPtr(ptr,off2+cnt);
