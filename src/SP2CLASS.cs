@@ -48,13 +48,12 @@ public class SP2CLASS
 	public static void FUNC(short func, int parm)
 	{
 		short[] ffunc = new short[1];
-		ffunc[0] = (short)func;
+		ffunc[0] = func;
 
 		if (pointerToData == null)
 		{
 			// Search for the Fujitsu COBOL runtime in the list of loaded assemblies
-			AppDomain myDomain = AppDomain.CurrentDomain;
-			Assembly[] assems = myDomain.GetAssemblies();
+			Assembly[] assems = AppDomain.CurrentDomain.GetAssemblies();
 		
 			int ij;
 			for (ij=0; ij < assems.Length; ij++)
@@ -158,7 +157,7 @@ public class SP2CLASS
 		}
 		else if (func == 57) // sp2-varray-to-occ
 		{       	
-			int argptr1, argptr2, argptr3, argptr4;
+			int argptr1, argptr2, argptr3;
 			IntPtr argptr5, sav1 = IntPtr.Zero, sav2 = IntPtr.Zero, sav3 = IntPtr.Zero;
         
 			argptr1 = 0;
@@ -322,13 +321,13 @@ public class SP2CLASS
 		pd.len_len = 18;
 		pd.num_len = 2;
 		pd.char_len = 8;
-		pd.syns_len = pd.cntr_len = pd.curs_len = pd.titl_len = pd.desc_len = pd.var_len = (short)0;
+		pd.syns_len = pd.cntr_len = pd.curs_len = pd.titl_len = pd.desc_len = pd.var_len = 0;
 		pd.width = -2;
 		pd.name = new byte[8];
 		Marshal.Copy(IntPtr.Add(pparm,offs),pd.name,0,8);
 
-		if (IntPtr.Size == 8)  getpaneldef64(ref(getpfunc),ref(pd));
-		else getpaneldef(ref(getpfunc),ref(pd));
+		if (IntPtr.Size == 8)  getpaneldef64(ref getpfunc,ref pd);
+		else getpaneldef(ref getpfunc,ref pd);
 
 		return pd.ret_code;
 	}
