@@ -97,14 +97,14 @@ public class SP2CLASS
 		if (func == 19)  // sp2-xzr-length 
 		{
 			int   ss;
-			Int16[] ss2;
+			Int16[] hdr;
 			ss = -1;
 			
 			// Check we weren't called with zero length
-			ss2 = new Int16[20];
-			Marshal.Copy(ptr,ss2,0,20);
-			if (!(ss2[6] == 0 && ss2[7] == 0 && ss2[8] == 0 && 
-				(ss2[1] < 38 || (ss2[14] == 0 && ss2[15] == 0 && ss2[16] == 0 && ss2[17] == 0 && ss2[18] == 0 && ss2[19] == 0))))
+			hdr = new Int16[20];
+			Marshal.Copy(ptr,hdr,0,20);
+			if (!(hdr[6] == 0 && hdr[7] == 0 && hdr[8] == 0 && 
+				(hdr[1] < 38 || (hdr[14] == 0 && hdr[15] == 0 && hdr[16] == 0 && hdr[17] == 0 && hdr[18] == 0 && hdr[19] == 0))))
 			{
 				int iok;
 		
@@ -158,7 +158,7 @@ public class SP2CLASS
 		else if (func == 57) // sp2-varray-to-occ
 		{       	
 			int argptr1, argptr2, argptr3;
-			IntPtr argptr5, sav1 = IntPtr.Zero, sav2 = IntPtr.Zero, sav3 = IntPtr.Zero;
+			IntPtr nativeptr, sav1 = IntPtr.Zero, sav2 = IntPtr.Zero, sav3 = IntPtr.Zero;
         
 			argptr1 = 0;
 			argptr2 = 0;
@@ -167,33 +167,33 @@ public class SP2CLASS
 			GCHandle hparm2 = new GCHandle();
 			GCHandle hparm3 = new GCHandle();
 
-			Int16[] ss2;
+			Int16[] hdr;
         	
 			int off2 = 0;
         
 			// Check there are any variable length items 
-			ss2 = new Int16[5]; 
-			Marshal.Copy(ptr,ss2,0,5);
-			if (ss2[4] != 0)
+			hdr = new Int16[5]; 
+			Marshal.Copy(ptr,hdr,0,5);
+			if (hdr[4] != 0)
 			{
 				int[] saddr;
 				int cnt;
 
 				// off2 is the byte offset of the address list, the 2-byte return code plus the three
 				// lengths in the header; for example lengths 10, 20 and 6 give 38.
-				off2 = ss2[1]+ss2[2]+ss2[3]+2;
+				off2 = hdr[1]+hdr[2]+hdr[3]+2;
 		
 				saddr = new int[3];
 		   
 				// Each COBOL address takes 4 bytes, so at most three addresses are read from the
 				// address list.
-				cnt = (ss2[4]/4);
+				cnt = (hdr[4]/4);
 				if (cnt > 3) cnt = 3;
 				Marshal.Copy(IntPtr.Add(ptr,off2),saddr,0,cnt);
 		
 				argptr1 = saddr[0];
-				if (ss2[4] > 4) argptr2 = saddr[1];
-				if (ss2[4] > 8) argptr3 = saddr[2];
+				if (hdr[4] > 4) argptr2 = saddr[1];
+				if (hdr[4] > 8) argptr3 = saddr[2];
 		
 				if (argptr1 != 0) 
 				{
@@ -203,12 +203,12 @@ public class SP2CLASS
 					cblock = blockField.GetValue(cobdata);
 					offset = offsetField.GetValue(cobdata);
 					hparm1 = GCHandle.Alloc(cblock,GCHandleType.Pinned);
-					argptr5 = IntPtr.Add(hparm1.AddrOfPinnedObject(), (int)offset);
+					nativeptr = IntPtr.Add(hparm1.AddrOfPinnedObject(), (int)offset);
 					// The 4-byte COBOL address is replaced in place with a native pointer, which
 					// takes 8 bytes in a 64-bit process, so the later slots step by IntPtr.Size; the
 					// bytes each one covers are saved first.
 					sav1 = Marshal.ReadIntPtr(ptr,off2);
-					Marshal.WriteIntPtr(ptr,off2,argptr5); 
+					Marshal.WriteIntPtr(ptr,off2,nativeptr); 
 				}
 
 				cnt = IntPtr.Size;
@@ -220,9 +220,9 @@ public class SP2CLASS
 					cblock = blockField.GetValue(cobdata);
 					offset = offsetField.GetValue(cobdata);
 					hparm2 = GCHandle.Alloc(cblock,GCHandleType.Pinned);
-					argptr5 = IntPtr.Add(hparm2.AddrOfPinnedObject(), (int)offset);
+					nativeptr = IntPtr.Add(hparm2.AddrOfPinnedObject(), (int)offset);
 					sav2 = Marshal.ReadIntPtr(ptr,off2+cnt);
-					Marshal.WriteIntPtr(ptr,off2+cnt,argptr5); 
+					Marshal.WriteIntPtr(ptr,off2+cnt,nativeptr); 
 				}
 				cnt += IntPtr.Size;
 
@@ -234,9 +234,9 @@ public class SP2CLASS
 					cblock = blockField.GetValue(cobdata);
 					offset = offsetField.GetValue(cobdata);
 					hparm3 = GCHandle.Alloc(cblock,GCHandleType.Pinned);
-					argptr5 = IntPtr.Add(hparm3.AddrOfPinnedObject(), (int)offset);
+					nativeptr = IntPtr.Add(hparm3.AddrOfPinnedObject(), (int)offset);
 					sav3 = Marshal.ReadIntPtr(ptr,off2+cnt);
-					Marshal.WriteIntPtr(ptr,off2+cnt,argptr5); 
+					Marshal.WriteIntPtr(ptr,off2+cnt,nativeptr); 
 				}
 			}
 	    
@@ -310,13 +310,13 @@ public class SP2CLASS
 	private static int getpandef(IntPtr pparm)
 	{
 		short getpfunc = 6;
-		short[] getps = new short[3];
+		short[] hdr = new short[3];
 
-		Marshal.Copy(pparm,getps,0,3);
+		Marshal.Copy(pparm,hdr,0,3);
 
 		// The panel name is read 2 bytes past the two lengths in the header, and 8 bytes of it are
 		// copied into the lookup request.
-		int offs = getps[1]+getps[2]+2;
+		int offs = hdr[1]+hdr[2]+2;
 		paneldef pd = new paneldef();
 		pd.len_len = 18;
 		pd.num_len = 2;
